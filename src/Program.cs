@@ -114,7 +114,7 @@ namespace WebJob {
 						maxChannels = args[3];
 
 					// Post recording to Voci
-					var requestId = transcriptApi.TranscribeFile(args[2], maxChannels).Result;
+					var requestId = transcriptApi.TranscribeFile(args[2], diarization: maxChannels == "1").Result;
 					// A null or empty request id, or one containing "ERROR", is treated as a
 					// failed upload, and no metadata is saved for it.
 					if (string.IsNullOrEmpty(requestId) || requestId.Contains("ERROR"))
@@ -183,9 +183,7 @@ namespace WebJob {
 				// MIMIC A VOCI TRANSCRIPT COMPLETION CALLBACK
 				// Might do this when the callback server is not running or for testing
 				// "savetranscript <requestid> [maxChannels]"
-				else if (args.Length >= 2 && args[1] == "savetranscript") {
-					// The guard only checks for two arguments, yet args[2] is read here, so
-					// running without a request id throws.
+				else if (args.Length >= 3 && args[1] == "savetranscript") {
 					var requestId = args[2];
 					RecordingMetadata recording = new RecordingMetadata {
 						RecordingId = requestId,
@@ -204,7 +202,7 @@ namespace WebJob {
 				// TO FORCE A TRANSCRIPT FOR PROCESSING
 				// Another way to get the transcript. The download URL can be downloaded from Voci once recording is completed
 				// "sendrecordings <download_url>", sends a queue message with the recording download URL to the voice-analytics-transcript queue. 
-				else if (args.Length >= 2 && args[1] == "sendrecordings") {
+				else if (args.Length >= 3 && args[1] == "sendrecordings") {
 					Console.WriteLine("Sending queue message");
 					var recordingList = new List<RecordingMetadata>();
 					recordingList.Add(new RecordingMetadata {
@@ -256,7 +254,7 @@ namespace WebJob {
 
 				// TO ADD SOME FIELDS TO A PROFILE
 				// "updateprofile <profile-guid>"
-				else if (args.Length >= 2 && args[1] == "updateprofile") {
+				else if (args.Length >= 3 && args[1] == "updateprofile") {
 					var profile = VociTranscriptProcessor.Config.ProfileRepository.Get(Guid.Parse(args[2]), "32769");
 					// TranscriptionPercent 0.5 is a test value added to a new targeting rule that
 					// has no filters.
@@ -284,27 +282,26 @@ namespace WebJob {
 
 				// TO DELETE A PROFILE
 				// "deleteprofile <profile-guid>"
-				else if (args.Length >= 2 && args[1] == "deleteprofile") {
+				else if (args.Length >= 3 && args[1] == "deleteprofile") {
 					VociTranscriptProcessor.Config.ProfileRepository.Delete(Guid.Parse(args[2]), "32769");
 				}
 
 				// TO DELETE A TAG
 				// "deletetag <tag-guid>"
-				else if (args.Length >= 2 && args[1] == "deletetag") {
+				else if (args.Length >= 3 && args[1] == "deletetag") {
 					VociTranscriptProcessor.Config.ProfileRepository.DeleteTagCategory(Guid.Parse(args[2]), "32769");
 				}
 
 				// TO REMOVE A TAG FROM A PROFILE
 				// "removetag <profile-guid> <tag-guid>"
-				else if (args.Length >= 2 && args[1] == "removetag") {
+				else if (args.Length >= 4 && args[1] == "removetag") {
 					var profile = VociTranscriptProcessor.Config.ProfileRepository.Get(Guid.Parse(args[2]), "32769");
-					// args[3] is required even though the guard only checks for two arguments.
 					VociTranscriptProcessor.Config.ProfileRepository.RemoveTagCategoryFromProfile(profile, Guid.Parse(args[3]), "32769");
 				}
 
 				// TO DELETE AN INTERACTION
 				// "deleteinteraction <interaction-ID> [conversation-ID]"
-				else if (args.Length >= 2 && args[1] == "deleteinteraction") {
+				else if (args.Length >= 3 && args[1] == "deleteinteraction") {
 					(VociTranscriptProcessor.Config.InteractionRepository as InteractionRepositoryCosmosDB).DeleteById(args[2], args.Length >= 4 ? args[3] : null);
 				}
 
@@ -322,7 +319,7 @@ namespace WebJob {
 
 				// TO DELETE ALL LEGACY INTERACTION
 				// "deleteallcompanyinteraction <company-ID> "
-				else if (args.Length >= 2 && args[1] == "deleteallcompanyinteraction") {
+				else if (args.Length >= 3 && args[1] == "deleteallcompanyinteraction") {
 					// Every interaction the repository returns for this company is deleted one at
 					// a time, and nothing asks for confirmation first.
 					var interactions = VociTranscriptProcessor.Config.InteractionRepository.GetAll(args[2]);
@@ -348,7 +345,7 @@ namespace WebJob {
 				}
 
 				// Simulating job submission - upload blob to trigger job
-				else if (args.Length >= 2 && args[1] == "uploadblob") {
+				else if (args.Length >= 3 && args[1] == "uploadblob") {
 					// The job record is saved before the blob is uploaded, so whatever the blob
 					// triggers can already find the job by voiceAnalyticsJobId.
 					using (var fileStream = File.OpenRead(args[2])) {

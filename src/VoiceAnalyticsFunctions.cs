@@ -264,9 +264,11 @@ namespace WebJob
 
             StorageCredentials accountCreds = new StorageCredentials(accountName, accountKey);
 
-            // The client is built straight from the storage account name for listing. Deletes go
-            // through the IBlobStorage wrapper.
-            CloudBlobClient blobClient = new CloudBlobClient(
+            // The client for listing is the storage emulator's in development, else it is built straight
+            // from the storage account name. Deletes go through the IBlobStorage wrapper.
+            CloudBlobClient blobClient = Environment.GetEnvironmentVariable("AzureWebJobsStorage") == "UseDevelopmentStorage=true"
+                ? CloudStorageAccount.DevelopmentStorageAccount.CreateCloudBlobClient()
+                : new CloudBlobClient(
                 new Uri("https://" + ConfigurationManager.AppSettings["DefaultAzureStorageAccount"] + ".blob.core.windows.net"),
                 accountCreds);
 
@@ -276,7 +278,7 @@ namespace WebJob
             IEnumerable<IListBlobItem> blobs = rootDir.ListBlobs();
             List<string> expiredBlobs = blobs.OfType<CloudBlockBlob>()
                 .Where(b => b.Properties.LastModified < olderThan)
-                .Select(b => b.Uri.AbsolutePath.Substring(container.Length + 2)) //filepath still contains container name
+                .Select(b => b.Name)
                 .ToList();
             foreach (string blobPath in expiredBlobs)
             {

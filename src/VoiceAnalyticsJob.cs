@@ -102,8 +102,8 @@ namespace WebJob
         }
 
         /// <summary>
-        /// Reads every job blob to match on commandId. The cost grows with the number of stored
-        /// jobs.
+        /// Reads every job blob to match on commandId, which may name the job itself or its agent
+        /// command. The cost grows with the number of stored jobs.
         /// </summary>
         public static List<string> Find(IBlobStorage blobStorage, string commandId)
         {
@@ -117,7 +117,7 @@ namespace WebJob
                     m.Position = 0;
                     string blobContents = GetStringFromMemoryStream(m);
                     JObject job = JObject.Parse(blobContents);
-                    if ((string) job["commandId"] == commandId)
+                    if ((string) job["commandId"] == commandId || b == "webjob-commands/" + commandId)
                     {
                         matches.Add(b);
                     }

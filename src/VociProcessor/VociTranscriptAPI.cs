@@ -18,7 +18,7 @@ namespace WebJob.VociProcessor
         private static ILog logger = LogManager.GetLogger(typeof(VociTranscriptApi));
 
         private readonly string AuthorizationToken;
-        private readonly string BaseUrl = "https://vcloud.vocitec.com/";
+        private readonly string BaseUrl = ConfigurationManager.AppSettings["VociApiBaseUrl"] ?? "https://vcloud.vocitec.com/";
 
         /// <summary>
         /// A null token falls back to the VociApiToken app setting; an empty string is kept as it
@@ -29,12 +29,10 @@ namespace WebJob.VociProcessor
         }
 
         public async Task<string> TranscribeFile(string fileName, string callbackURL = null, bool diarization = false) {
-            // The stream is never disposed here, and the diarization argument is not passed on, so
-            // file uploads never request diarization.
-            FileStream fileStream = new FileStream(fileName, FileMode.Open);
-            var requestId = await PostTranscript(fileStream, "audio/mp3", callbackURL).ConfigureAwait(false);
-
-            return requestId;
+            using (FileStream fileStream = new FileStream(fileName, FileMode.Open))
+            {
+                return await PostTranscript(fileStream, "audio/mp3", callbackURL, diarization: diarization).ConfigureAwait(false);
+            }
         }
 
         public async Task<string> TranscribeStream(Stream inputStream, string callbackURL = null, bool diarization = false) {

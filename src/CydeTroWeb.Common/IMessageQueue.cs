@@ -1,0 +1,7 @@
+namespace CydeTroWeb.Common
+{
+    public interface IMessageQueue
+    {
+        void PutMessage(string queueName, string message);
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace TranscriptionDataProcessor.Interfaces
+{
+    public interface ITopicExtractionProcessor
+    {
+        Task<List<string>> GetKeyPrases(string text);
+    }
+}

@@ -1,0 +1,8 @@
+namespace TranscriptionDataProcessor.Models.Enums
+{
+    public enum SpokenBy
+    {
+        Agent,
+        Consumer
+    }
+}
