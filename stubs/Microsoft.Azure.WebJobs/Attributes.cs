@@ -9,13 +9,11 @@ namespace Microsoft.Azure.WebJobs
         public TimerTriggerAttribute(string schedule)
         {
             ScheduleExpression = schedule;
-            UseMonitor = true;
         }
 
-        /// <summary>Six-field cron expression, seconds first.</summary>
         public string ScheduleExpression { get; private set; }
 
-        /// <summary>Accepted for compatibility; this host keeps no schedule monitor.</summary>
+        // Accepted and ignored: this host keeps no schedule monitor.
         public bool UseMonitor { get; set; }
     }
 
@@ -38,11 +36,10 @@ namespace Microsoft.Azure.WebJobs
             BlobPath = blobPath;
         }
 
-        /// <summary>"container/prefix/{name}".</summary>
         public string BlobPath { get; private set; }
     }
 
-    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Class)]
+    [AttributeUsage(AttributeTargets.Method)]
     public sealed class DisableAttribute : Attribute
     {
         public DisableAttribute(string settingName)
@@ -50,7 +47,6 @@ namespace Microsoft.Azure.WebJobs
             SettingName = settingName;
         }
 
-        /// <summary>App setting or environment variable that disables the function when true.</summary>
         public string SettingName { get; private set; }
     }
 
@@ -65,7 +61,6 @@ namespace Microsoft.Azure.WebJobs
         public string Name { get; private set; }
     }
 
-    /// <summary>Passed to a timer-triggered function on each occurrence.</summary>
     public class TimerInfo
     {
     }

@@ -9,36 +9,27 @@ using Microsoft.WindowsAzure.Storage.Blob;
 
 namespace Microsoft.Azure.WebJobs
 {
-    /// <summary>
-    /// Hands each blob version (name and ETag) matching "container/prefix/{name}" to the function
-    /// once. Receipts in azure-webjobs-hosts/blobreceipts/ remember handled ETags across restarts.
-    /// </summary>
+    // Hands each version (name and ETag) of a blob matching "container/prefix/{name}" to the
+    // function once; receipts in azure-webjobs-hosts/blobreceipts/ keep handled ETags across restarts.
     internal sealed class BlobListener
     {
-        private const string HostsContainer = "azure-webjobs-hosts";
-        private const string ETagKey = "ETag";
-
-        private readonly FunctionDescriptor function;
+        private readonly Function function;
         private readonly CloudBlobContainer container;
         private readonly CloudBlobContainer hosts;
         private readonly string prefix;
-        private readonly string suffix;
         private readonly string token;
         private readonly Dictionary<string, string> handled = new Dictionary<string, string>();
 
-        public BlobListener(FunctionDescriptor function, CloudBlobClient client)
+        public BlobListener(Function function, CloudBlobClient client)
         {
             this.function = function;
             string path = ((BlobTriggerAttribute)function.Trigger).BlobPath;
             int slash = path.IndexOf('/');
-            container = client.GetContainerReference(slash < 0 ? path : path.Substring(0, slash));
-            hosts = client.GetContainerReference(HostsContainer);
-            string pattern = slash < 0 ? "{name}" : path.Substring(slash + 1);
-            int open = pattern.IndexOf('{');
-            int close = open < 0 ? -1 : pattern.IndexOf('}', open);
-            prefix = open < 0 ? pattern : pattern.Substring(0, open);
-            token = close < 0 ? null : pattern.Substring(open + 1, close - open - 1);
-            suffix = close < 0 ? "" : pattern.Substring(close + 1);
+            int open = path.IndexOf('{');
+            container = client.GetContainerReference(path.Substring(0, slash));
+            hosts = client.GetContainerReference("azure-webjobs-hosts");
+            prefix = path.Substring(slash + 1, open - slash - 1);
+            token = path.Substring(open + 1, path.IndexOf('}') - open - 1);
         }
 
         public void Run()
@@ -63,19 +54,16 @@ namespace Microsoft.Azure.WebJobs
             {
                 return;
             }
-            foreach (IListBlobItem item in container.ListBlobs(prefix, true))
+            foreach (CloudBlob blob in container.ListBlobs(prefix, true))
             {
-                CloudBlob blob = item as CloudBlob;
-                string value;
                 string seen;
-                if (blob == null || !Matches(blob.Name, out value)
-                    || (handled.TryGetValue(blob.Name, out seen) && seen == blob.Properties.ETag))
+                if (handled.TryGetValue(blob.Name, out seen) && seen == blob.Properties.ETag)
                 {
                     continue;
                 }
                 try
                 {
-                    handled[blob.Name] = Process(blob, value);
+                    handled[blob.Name] = Process(blob);
                 }
                 catch (StorageException e)
                 {
@@ -84,23 +72,9 @@ namespace Microsoft.Azure.WebJobs
             }
         }
 
-        private bool Matches(string blobName, out string value)
-        {
-            value = null;
-            if (token == null)
-            {
-                return blobName == prefix;
-            }
-            if (blobName.Length < prefix.Length + suffix.Length || !blobName.EndsWith(suffix, StringComparison.Ordinal))
-            {
-                return false;
-            }
-            value = blobName.Substring(prefix.Length, blobName.Length - prefix.Length - suffix.Length);
-            return true;
-        }
-
-        /// <summary>Runs the function for this blob version unless a receipt has it; returns the ETag handled.</summary>
-        private string Process(CloudBlob blob, string value)
+        // Runs the function unless the receipt holds this ETag, then writes the receipt (also after
+        // a failure). Returns the ETag handled.
+        private string Process(CloudBlob blob)
         {
             CloudBlockBlob receipt = hosts.GetBlockBlobReference(
                 "blobreceipts/" + function.Name + "/" + container.Name + "/" + blob.Name);
@@ -108,71 +82,43 @@ namespace Microsoft.Azure.WebJobs
             try
             {
                 receipt.FetchAttributes();
-                receipt.Metadata.TryGetValue(ETagKey, out receiptETag);
+                receipt.Metadata.TryGetValue("ETag", out receiptETag);
             }
             catch (StorageException e) when (e.RequestInformation.HttpStatusCode == 404)
             {
             }
-
             blob.FetchAttributes();
             string etag = blob.Properties.ETag;
-            if (receiptETag == etag)
+            if (receiptETag != etag)
             {
-                return etag;
+                using (Stream stream = blob.OpenRead())
+                {
+                    function.Invoke(p => Bind(p, blob, stream), "New blob detected: " + container.Name + "/" + blob.Name);
+                }
+                hosts.CreateIfNotExists();
+                receipt.Metadata["ETag"] = etag;
+                receipt.UploadText("");
             }
-
-            var opened = new List<IDisposable>();
-            try
-            {
-                function.Invoke(p => Bind(p, blob, value, opened),
-                    "New blob detected: " + container.Name + "/" + blob.Name);
-            }
-            finally
-            {
-                opened.ForEach(d => d.Dispose());
-            }
-
-            hosts.CreateIfNotExists();
-            receipt.Metadata[ETagKey] = etag;
-            receipt.UploadText("");
             return etag;
         }
 
-        private object Bind(ParameterInfo parameter, CloudBlob blob, string value, List<IDisposable> opened)
+        private object Bind(ParameterInfo parameter, CloudBlob blob, Stream stream)
         {
-            Type type = parameter.ParameterType;
             if (parameter == function.TriggerParameter)
             {
-                if (type.IsInstanceOfType(blob))
-                {
-                    return blob;
-                }
-                Stream stream = blob.OpenRead();
-                opened.Add(stream);
-                return type == typeof(string) ? (object)new StreamReader(stream).ReadToEnd() : stream;
+                return stream;
             }
-            if (type == typeof(string) && token != null && NameIs(parameter, token))
+            switch (parameter.Name)
             {
-                return value;
+                case "blobTrigger":
+                    return container.Name + "/" + blob.Name;
+                case "uri":
+                    return blob.Uri;
+                case "metaData":
+                    return new Dictionary<string, string>(blob.Metadata, StringComparer.OrdinalIgnoreCase);
+                default:
+                    return parameter.Name == token ? blob.Name.Substring(prefix.Length) : null;
             }
-            if (type == typeof(string) && NameIs(parameter, "blobTrigger"))
-            {
-                return container.Name + "/" + blob.Name;
-            }
-            if (type == typeof(Uri) && NameIs(parameter, "uri"))
-            {
-                return blob.Uri;
-            }
-            if (type == typeof(IDictionary<string, string>) && NameIs(parameter, "metadata"))
-            {
-                return new Dictionary<string, string>(blob.Metadata, StringComparer.OrdinalIgnoreCase);
-            }
-            return null;
-        }
-
-        private static bool NameIs(ParameterInfo parameter, string name)
-        {
-            return string.Equals(parameter.Name, name, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -5,6 +5,8 @@ using System.Configuration;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Azure.WebJobs.Extensions;
 using Microsoft.WindowsAzure.Storage;
 
 namespace Microsoft.Azure.WebJobs
@@ -18,82 +20,52 @@ namespace Microsoft.Azure.WebJobs
             this.config = config;
         }
 
-        /// <summary>
-        /// Starts one background loop per enabled function of the entry assembly and blocks
-        /// until the process ends.
-        /// </summary>
+        // Public static methods of the entry assembly's public classes with a trigger parameter,
+        // each run on its own background loop until the process ends.
         public void RunAndBlock()
         {
             CloudStorageAccount account = config.GetStorageAccount();
-            List<FunctionDescriptor> functions = FindFunctions(Assembly.GetEntryAssembly(), config.TimersEnabled);
-
-            Console.WriteLine("Found the following functions:");
-            foreach (FunctionDescriptor function in functions)
-            {
-                Console.WriteLine(function.FullName);
-            }
-
-            var loops = new List<Action>();
-            foreach (FunctionDescriptor function in functions)
-            {
-                if (IsDisabled(function.Method))
-                {
-                    Console.WriteLine("Function '{0}' is disabled", function.Name);
-                }
-                else if (function.Trigger is TimerTriggerAttribute)
-                {
-                    loops.Add(new TimerListener(function).Run);
-                }
-                else if (function.Trigger is QueueTriggerAttribute)
-                {
-                    loops.Add(new QueueListener(function, account.CreateCloudQueueClient(), config.Queues).Run);
-                }
-                else
-                {
-                    loops.Add(new BlobListener(function, account.CreateCloudBlobClient()).Run);
-                }
-            }
-
-            Console.WriteLine("Job host started");
-            foreach (Action loop in loops)
-            {
-                new Thread(() => loop()) { IsBackground = true }.Start();
-            }
-            Thread.Sleep(Timeout.Infinite);
-        }
-
-        private static List<FunctionDescriptor> FindFunctions(Assembly assembly, bool timers)
-        {
-            var functions = new List<FunctionDescriptor>();
-            foreach (Type type in assembly.GetExportedTypes().Where(t => t.IsClass))
+            var functions = new List<Function>();
+            foreach (Type type in Assembly.GetEntryAssembly().GetExportedTypes().Where(t => t.IsClass))
             {
                 foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly))
                 {
-                    foreach (ParameterInfo parameter in method.GetParameters())
+                    ParameterInfo trigger = method.GetParameters().FirstOrDefault(p => p.GetCustomAttributes(false).Any(a =>
+                        a is QueueTriggerAttribute || a is BlobTriggerAttribute || (config.TimersEnabled && a is TimerTriggerAttribute)));
+                    if (trigger != null)
                     {
-                        Attribute trigger = parameter.GetCustomAttributes(false).OfType<Attribute>().FirstOrDefault(a =>
-                            a is QueueTriggerAttribute || a is BlobTriggerAttribute || (timers && a is TimerTriggerAttribute));
-                        if (trigger != null)
-                        {
-                            functions.Add(new FunctionDescriptor(method, parameter, trigger));
-                            break;
-                        }
+                        functions.Add(new Function(method, trigger));
                     }
                 }
             }
-            return functions;
-        }
 
-        private static bool IsDisabled(MethodInfo method)
-        {
-            DisableAttribute disable = method.GetCustomAttribute<DisableAttribute>()
-                ?? method.DeclaringType.GetCustomAttribute<DisableAttribute>();
-            if (disable == null)
+            Console.WriteLine("Found the following functions:");
+            functions.ForEach(f => Console.WriteLine(f.Method.DeclaringType.FullName + "." + f.Method.Name));
+            var loops = new List<Action>();
+            foreach (Function f in functions)
             {
-                return false;
+                DisableAttribute disable = f.Method.GetCustomAttribute<DisableAttribute>();
+                if (disable != null && (IsTrue(ConfigurationManager.AppSettings[disable.SettingName])
+                    || IsTrue(Environment.GetEnvironmentVariable(disable.SettingName))))
+                {
+                    Console.WriteLine("Function '{0}' is disabled", f.Name);
+                }
+                else if (f.Trigger is TimerTriggerAttribute)
+                {
+                    loops.Add(() => RunTimer(f, CronSchedule.Parse(((TimerTriggerAttribute)f.Trigger).ScheduleExpression)));
+                }
+                else if (f.Trigger is QueueTriggerAttribute)
+                {
+                    loops.Add(new QueueListener(f, account.CreateCloudQueueClient(), config.Queues).Run);
+                }
+                else
+                {
+                    loops.Add(new BlobListener(f, account.CreateCloudBlobClient()).Run);
+                }
             }
-            return IsTrue(ConfigurationManager.AppSettings[disable.SettingName])
-                || IsTrue(Environment.GetEnvironmentVariable(disable.SettingName));
+            Console.WriteLine("Job host started");
+            loops.ForEach(loop => new Thread(() => loop()) { IsBackground = true }.Start());
+            Thread.Sleep(Timeout.Infinite);
         }
 
         private static bool IsTrue(string value)
@@ -101,21 +73,9 @@ namespace Microsoft.Azure.WebJobs
             bool result;
             return bool.TryParse(value, out result) && result;
         }
-    }
 
-    /// <summary>Runs a timer-triggered function at each occurrence of its schedule (UTC).</summary>
-    internal sealed class TimerListener
-    {
-        private readonly FunctionDescriptor function;
-        private readonly Extensions.CronSchedule schedule;
-
-        public TimerListener(FunctionDescriptor function)
-        {
-            this.function = function;
-            schedule = Extensions.CronSchedule.Parse(((TimerTriggerAttribute)function.Trigger).ScheduleExpression);
-        }
-
-        public void Run()
+        // Sleeps until each occurrence of the schedule (UTC), then runs the function.
+        private static void RunTimer(Function f, CronSchedule schedule)
         {
             DateTime next = schedule.GetNextOccurrence(DateTime.UtcNow);
             while (true)
@@ -126,10 +86,55 @@ namespace Microsoft.Azure.WebJobs
                     Thread.Sleep(wait < TimeSpan.FromMinutes(1) ? wait : TimeSpan.FromMinutes(1));
                     continue;
                 }
-                function.Invoke(p => p == function.TriggerParameter ? new TimerInfo() : null,
-                    "Timer fired at " + DateTime.UtcNow.ToString("o"));
+                f.Invoke(p => p == f.TriggerParameter ? new TimerInfo() : null, "Timer fired at " + DateTime.UtcNow.ToString("o"));
                 DateTime now = DateTime.UtcNow;
                 next = schedule.GetNextOccurrence(now > next ? now : next);
+            }
+        }
+    }
+
+    internal sealed class Function
+    {
+        public Function(MethodInfo method, ParameterInfo triggerParameter)
+        {
+            Method = method;
+            TriggerParameter = triggerParameter;
+            Trigger = (Attribute)triggerParameter.GetCustomAttributes(false).First(a =>
+                a is QueueTriggerAttribute || a is BlobTriggerAttribute || a is TimerTriggerAttribute);
+            FunctionNameAttribute nameAttribute = method.GetCustomAttribute<FunctionNameAttribute>();
+            Name = nameAttribute != null ? nameAttribute.Name : method.DeclaringType.Name + "." + method.Name;
+        }
+
+        public MethodInfo Method { get; private set; }
+
+        public ParameterInfo TriggerParameter { get; private set; }
+
+        public Attribute Trigger { get; private set; }
+
+        // The name used in logs and blob receipts.
+        public string Name { get; private set; }
+
+        // Binds each parameter, calls the function, waits for a returned Task and logs the outcome.
+        public bool Invoke(Func<ParameterInfo, object> bind, string reason)
+        {
+            Guid id = Guid.NewGuid();
+            Console.WriteLine("Executing '{0}' (Reason='{1}', Id={2})", Name, reason, id);
+            try
+            {
+                Task task = Method.Invoke(null, Method.GetParameters().Select(bind).ToArray()) as Task;
+                if (task != null)
+                {
+                    task.GetAwaiter().GetResult();
+                }
+                Console.WriteLine("Executed '{0}' (Succeeded, Id={1})", Name, id);
+                return true;
+            }
+            catch (Exception e)
+            {
+                e = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+                Console.WriteLine("Executed '{0}' (Failed, Id={1})", Name, id);
+                Console.WriteLine("  {0}: {1}", e.GetType().FullName, e.Message);
+                return false;
             }
         }
     }

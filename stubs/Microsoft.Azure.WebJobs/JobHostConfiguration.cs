@@ -12,7 +12,6 @@ namespace Microsoft.Azure.WebJobs
             Queues = new JobHostQueuesConfiguration();
         }
 
-        /// <summary>True when the environment variable AzureWebJobsEnv is "Development".</summary>
         public bool IsDevelopment
         {
             get { return Environment.GetEnvironmentVariable("AzureWebJobsEnv") == "Development"; }
@@ -22,15 +21,12 @@ namespace Microsoft.Azure.WebJobs
 
         internal bool TimersEnabled { get; set; }
 
-        /// <summary>Polls queues often, so local messages are picked up quickly.</summary>
         public void UseDevelopmentSettings()
         {
             Queues.MaxPollingInterval = TimeSpan.FromSeconds(2);
         }
 
-        /// <summary>
-        /// The account named by env AzureWebJobsStorage, else by the connection string of that name.
-        /// </summary>
+        // Env AzureWebJobsStorage, else the connection string of that name.
         internal CloudStorageAccount GetStorageAccount()
         {
             string connection = Environment.GetEnvironmentVariable("AzureWebJobsStorage");
@@ -41,8 +37,7 @@ namespace Microsoft.Azure.WebJobs
             }
             if (string.IsNullOrEmpty(connection))
             {
-                throw new InvalidOperationException(
-                    "No storage account: set the AzureWebJobsStorage environment variable or connection string.");
+                throw new InvalidOperationException("Set AzureWebJobsStorage (environment or connection string).");
             }
             return CloudStorageAccount.Parse(connection);
         }
@@ -50,16 +45,15 @@ namespace Microsoft.Azure.WebJobs
 
     public class JobHostQueuesConfiguration
     {
-        /// <summary>How long a fetched message stays hidden; zero means 10 minutes.</summary>
+        // Zero means 10 minutes.
         public TimeSpan VisibilityTimeout { get; set; }
 
-        /// <summary>Longest wait between polls of an empty queue; zero means 1 minute.</summary>
+        // Zero means 1 minute.
         public TimeSpan MaxPollingInterval { get; set; }
     }
 
     public static class TimerJobHostConfigurationExtensions
     {
-        /// <summary>Timer-triggered functions run only after this is called.</summary>
         public static void UseTimers(this JobHostConfiguration config)
         {
             config.TimersEnabled = true;

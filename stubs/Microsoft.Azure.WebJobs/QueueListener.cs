@@ -11,13 +11,13 @@ namespace Microsoft.Azure.WebJobs
         private const int MaxDequeueCount = 5;
         private static readonly TimeSpan MinPollingInterval = TimeSpan.FromMilliseconds(100);
 
-        private readonly FunctionDescriptor function;
+        private readonly Function function;
         private readonly CloudQueueClient client;
         private readonly CloudQueue queue;
         private readonly TimeSpan visibilityTimeout;
         private readonly TimeSpan maxPollingInterval;
 
-        public QueueListener(FunctionDescriptor function, CloudQueueClient client, JobHostQueuesConfiguration settings)
+        public QueueListener(Function function, CloudQueueClient client, JobHostQueuesConfiguration settings)
         {
             this.function = function;
             this.client = client;
@@ -57,14 +57,12 @@ namespace Microsoft.Azure.WebJobs
             }
         }
 
-        /// <summary>
-        /// Deletes the message after success; after a failure it reappears at once, and after
-        /// the fifth failed delivery it moves to "queue-poison".
-        /// </summary>
+        // Success deletes the message; a failure lets it reappear at once, and the fifth failed
+        // delivery moves it to "<queue>-poison".
         private void Process(CloudQueueMessage message)
         {
             bool succeeded = message.DequeueCount <= MaxDequeueCount && function.Invoke(
-                p => p == function.TriggerParameter ? BindMessage(p, message) : null,
+                p => p == function.TriggerParameter ? message.AsString : null,
                 "New queue message detected on '" + queue.Name + "'.");
             if (succeeded)
             {
@@ -73,8 +71,7 @@ namespace Microsoft.Azure.WebJobs
             else if (message.DequeueCount >= MaxDequeueCount)
             {
                 CloudQueue poison = client.GetQueueReference(queue.Name + "-poison");
-                Console.WriteLine("Message has reached MaxDequeueCount of {0}. Moving message to queue '{1}'.",
-                    MaxDequeueCount, poison.Name);
+                Console.WriteLine("Message has reached MaxDequeueCount of {0}. Moving message to queue '{1}'.", MaxDequeueCount, poison.Name);
                 poison.CreateIfNotExists();
                 poison.AddMessage(new CloudQueueMessage(message.AsString));
                 IgnoreMissing(() => queue.DeleteMessage(message));
@@ -85,10 +82,8 @@ namespace Microsoft.Azure.WebJobs
             }
         }
 
-        /// <summary>
-        /// A 404 means the message is already gone. Under Mono a delete or update that succeeded
-        /// can also end in 404: the SDK retries after a dropped 204 reply with a stale receipt.
-        /// </summary>
+        // 404: the message is gone. Under Mono a delete or update that succeeded can end in 404 too,
+        // when its 204 reply is lost and the SDK retries with the old pop receipt.
         private static void IgnoreMissing(Action action)
         {
             try
@@ -98,11 +93,6 @@ namespace Microsoft.Azure.WebJobs
             catch (StorageException e) when (e.RequestInformation.HttpStatusCode == 404)
             {
             }
-        }
-
-        private static object BindMessage(System.Reflection.ParameterInfo parameter, CloudQueueMessage message)
-        {
-            return parameter.ParameterType == typeof(CloudQueueMessage) ? (object)message : message.AsString;
         }
     }
 }

@@ -58,6 +58,7 @@ namespace WebJob.Tests
         {
             string job = "webjob-commands/" + Guid.NewGuid();
             Local.WriteBlob("voice-analytics", job, "{}");
+            Local.WriteBlob("agentdata", "voice-analytics/" + Guid.NewGuid(), "kept");
 
             string output = Local.Run("debug", "testcleanup");
 

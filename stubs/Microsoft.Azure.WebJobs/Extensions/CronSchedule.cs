@@ -1,10 +1,9 @@
-// Stand-in for the Azure WebJobs SDK 2.x host: six-field cron schedules for timer triggers.
+// Stand-in for the Azure WebJobs SDK 2.x host: six-field cron schedules (seconds first) for timers.
 using System;
 using NCrontab;
 
 namespace Microsoft.Azure.WebJobs.Extensions
 {
-    /// <summary>A cron schedule with a seconds field first ("sec min hour day month weekday").</summary>
     public sealed class CronSchedule
     {
         private readonly CrontabSchedule schedule;
@@ -20,7 +19,7 @@ namespace Microsoft.Azure.WebJobs.Extensions
             return new CronSchedule(CrontabSchedule.Parse(expression, options));
         }
 
-        /// <summary>The first occurrence strictly after <paramref name="time"/>.</summary>
+        // The first occurrence strictly after time.
         public DateTime GetNextOccurrence(DateTime time)
         {
             return schedule.GetNextOccurrence(time);
