@@ -54,16 +54,20 @@ namespace WebJob.Tests
         }
 
         [Fact]
-        public void TestCleanup_KeepsBlobsNewerThanTheirLimit()
+        public void TestCleanupAndTheCleanupTimer_KeepBlobsNewerThanTheirLimit()
         {
-            string job = "webjob-commands/" + Guid.NewGuid();
+            string job = "webjob-commands/" + Guid.NewGuid(), request = "request-metadata/" + Guid.NewGuid();
             Local.WriteBlob("voice-analytics", job, "{}");
+            Local.WriteBlob("voice-analytics", request, "[]");
             Local.WriteBlob("agentdata", "voice-analytics/" + Guid.NewGuid(), "kept");
 
             string output = Local.Run("debug", "testcleanup");
+            Local.Repositories();
+            VoiceAnalyticsFunctions.VoiceAnalyticsCleanup(null);
 
             Assert.Contains("Finished running debug arguments.", output);
             Assert.True(Local.Blob("voice-analytics", job).Exists());
+            Assert.True(Local.Blob("voice-analytics", request).Exists());
         }
 
         [Fact]

@@ -143,8 +143,6 @@ namespace VoiceAnalytics.Repository.Profiles
         /// </summary>
         public void RemoveTagCategoryFromProfile(Profile profile, Guid tagId, string companyId)
         {
-            if (profile == null)
-                throw new ArgumentNullException(nameof(profile));
             profile.TagCategories.RemoveAll(t => t == tagId);
             Update(profile, companyId);
 
