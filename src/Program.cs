@@ -454,6 +454,7 @@ namespace WebJob {
 					new StorageCredentials(ConfigurationManager.AppSettings["DefaultAzureStorageAccount"], Convert.FromBase64String(ConfigurationManager.AppSettings["DefaultAzureStorageKey"])));
 			}
 
+			blobStorage.GetContainerReference(container).CreateIfNotExists();
 			CloudBlockBlob blob = blobStorage.GetContainerReference(container).GetBlockBlobReference(name);
 			if (contentType != null) {
 				blob.Properties.ContentType = contentType;

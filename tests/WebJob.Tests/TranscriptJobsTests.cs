@@ -88,7 +88,7 @@ namespace WebJob.Tests
             using (var host = new WebJobProcess("debug", "uploadblob", TextFile("hello there\nmy refund please\n")))
             {
                 string name = null;
-                Local.WaitFor(() => (name = VociTranscriptProcessor.GetBlobStorage().ListBlobs("agentdata", "voice-analytics/").Except(before).FirstOrDefault()) != null, 60);
+                Local.WaitFor(() => (name = VociTranscriptProcessor.GetBlobStorage().ListBlobs("agentdata", "voice-analytics/").Except(before).FirstOrDefault()) != null, 60, () => host.Output);
                 string recordingId = name.Substring("voice-analytics/".Length);
 
                 Local.WaitFor(() => Interactions(recordingId).Any() && !VoiceAnalyticsJob.FindAll(VociTranscriptProcessor.GetBlobStorage(), recordingId).Any(), 90, () => host.Output);
@@ -105,6 +105,7 @@ namespace WebJob.Tests
             var second = Recording(null, 2, 60);
             second.RecordingId = first.RecordingId;
             var blob = Local.Blob("agentdata", "voice-analytics/" + first.RecordingId);
+            blob.Container.CreateIfNotExists();
             void upload(string text)
             {
                 blob.Metadata[RecordingMetadata.MixedAudioKey] = JsonConvert.SerializeObject(new { selectedRecordings = new[] { first, second } });
