@@ -300,7 +300,7 @@ namespace WebJob {
 				}
 
 				// TO DELETE AN INTERACTION
-				// "deleteinteraction <interaction-ID> [conversation-ID]"
+				// "deleteinteraction <interaction-ID> [company-ID]"
 				else if (args.Length >= 3 && args[1] == "deleteinteraction") {
 					(VociTranscriptProcessor.Config.InteractionRepository as InteractionRepositoryCosmosDB).DeleteById(args[2], args.Length >= 4 ? args[3] : null);
 				}

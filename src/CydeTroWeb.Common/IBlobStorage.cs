@@ -9,9 +9,7 @@ namespace CydeTroWeb.Common
     public enum BlobStorageETag
     {
         /// <summary>Write only while the blob still has the given ETag.</summary>
-        IfMatch,
-        /// <summary>Write only while the blob does not have the given ETag ("*": only when it does not exist).</summary>
-        IfNoneMatch
+        IfMatch
     }
 
     public interface IBlobStorage

@@ -30,13 +30,7 @@ namespace DataServiceConnection
             if (contentType != null)
                 blob.Properties.ContentType = contentType;
 
-            AccessCondition condition = null;
-            if (eTag != null)
-                condition = etagMode == BlobStorageETag.IfMatch
-                    ? AccessCondition.GenerateIfMatchCondition(eTag)
-                    : AccessCondition.GenerateIfNoneMatchCondition(eTag);
-
-            blob.UploadFromStream(data, length, condition);
+            blob.UploadFromStream(data, length, eTag != null ? AccessCondition.GenerateIfMatchCondition(eTag) : null);
             eTag = blob.Properties.ETag;
         }
 
