@@ -44,8 +44,8 @@ namespace WebJob
         }
 
         /// <summary>
-        /// Reads the profile metadata and writes it back with the ETag it was read with. Returns
-        /// null, after logging an error, when the blob does not exist.
+        /// Reads the profile metadata, merges findRecording into it and writes it back with the ETag
+        /// it was read with. Returns null, after logging an error, when the blob does not exist.
         /// </summary>
         public static JObject Update(IBlobStorage blobStorage, string dcgId, JObject findRecording)
         {
@@ -55,6 +55,7 @@ namespace WebJob
                 var profileMetadata = Get(blobStorage, dcgId, out eTag);
                 if (profileMetadata != null)
                 {
+                    profileMetadata.Merge(findRecording);
                     try
                     {
                         Save(blobStorage, dcgId, profileMetadata, eTag);

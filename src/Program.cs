@@ -95,8 +95,6 @@ namespace WebJob {
 			Logging.Initialize(config.IsDevelopment);
 
 			JobHost host = new JobHost(config);
-			// args[1] is read in the final else branch, so "debug" given with no second argument
-			// throws IndexOutOfRangeException.
 			if (args.Length > 0 && args[0] == "debug") {
 				bool skipPause = false;
 
@@ -419,7 +417,7 @@ namespace WebJob {
 				}
 
 				else {
-					Console.WriteLine("Invalid debug command: " + args[1]);
+					Console.WriteLine("Invalid debug command: " + args.ElementAtOrDefault(1));
 				}
 
 				// Commands that set skipPause continue into RunAndBlock; every other command exits

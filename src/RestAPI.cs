@@ -83,6 +83,7 @@ namespace WebJob {
 					// The error response body is read only to log it.
 					string result = wex.Response != null ? new StreamReader(wex.Response.GetResponseStream()).ReadToEnd() : wex.Message;
 					logger.ErrorFormat("{0}: {1}", status, result);
+					wex.Response?.Dispose();
 
 					return null;
 				}
@@ -111,6 +112,7 @@ namespace WebJob {
 					}
 					string result = wex.Response != null ? new StreamReader(wex.Response.GetResponseStream()).ReadToEnd() : wex.Message;
 					logger.ErrorFormat("{0}: {1}", status, result);
+					wex.Response?.Dispose();
 
 					return null;
 				}
@@ -132,6 +134,7 @@ namespace WebJob {
 					}
 					string result = wex.Response != null ? new StreamReader(wex.Response.GetResponseStream()).ReadToEnd() : wex.Message;
 					logger.ErrorFormat("{0}: {1}", status, result);
+					wex.Response?.Dispose();
 
 					return null;
 				}

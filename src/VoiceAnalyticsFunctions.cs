@@ -240,11 +240,9 @@ namespace WebJob
             logger.Info("Checking for Interactions for Conversation: " + firstMetadata.ConversationId);
             var recordingIdInteractions = VociTranscriptProcessor.Config.InteractionRepository.Get(firstMetadata.RecordingId,
                                                                                    firstMetadata.CustomerId);
-            // Start and end are matched on their own, possibly against two different interactions.
-            // An entry counts as existing when some interaction shares its start and some
-            // interaction shares its end.
-            var interactionsInTimespan = metadataList.Where(r => recordingIdInteractions.Any(m => m.RecordingTimeSpan.Start == r.RecordingTimeSpan.Start)
-                        && recordingIdInteractions.Any(m => m.RecordingTimeSpan.End == r.RecordingTimeSpan.End)).ToList();
+            // An entry counts as existing when one interaction shares both its start and its end.
+            var interactionsInTimespan = metadataList.Where(r => recordingIdInteractions.Any(m => m.RecordingTimeSpan.Start == r.RecordingTimeSpan.Start
+                        && m.RecordingTimeSpan.End == r.RecordingTimeSpan.End)).ToList();
 
             foreach (RecordingMetadata metadata in metadataList)
             {

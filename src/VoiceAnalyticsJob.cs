@@ -45,9 +45,7 @@ namespace WebJob
             // Recordings are stored as a JSON string inside the object, which is why readers
             // deserialize them twice.
             jsonResult.Add(new JProperty("recordings", JsonConvert.SerializeObject(job.Recordings)));
-            // Written in Encoding.Default (the system ANSI code page on .NET Framework) but read
-            // back by StreamReader, which defaults to UTF-8, so non-ASCII text may not round-trip.
-            byte[] buffer = Encoding.Default.GetBytes(JsonConvert.SerializeObject(jsonResult));
+            byte[] buffer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(jsonResult));
 
             using (MemoryStream m = new MemoryStream(buffer))
             {

@@ -171,7 +171,7 @@ namespace WebJob.VociProcessor
             {
                 lookupId = transcript.Requestid;
             }
-            byte[] recordingResultByes = Encoding.Default.GetBytes(serializedResult);
+            byte[] recordingResultByes = Encoding.UTF8.GetBytes(serializedResult);
             using (MemoryStream stream = new MemoryStream(recordingResultByes))
             {
                 storage.SaveBlob("voice-analytics", $"voci-transcripts/{lookupId}", (int)stream.Length, stream);
@@ -531,7 +531,7 @@ namespace WebJob.VociProcessor
         {
             var storage = GetBlobStorage();
             string serializedMetadata = JsonConvert.SerializeObject(metadata);
-            byte[] requestMetadataByes = Encoding.Default.GetBytes(serializedMetadata);
+            byte[] requestMetadataByes = Encoding.UTF8.GetBytes(serializedMetadata);
             using (MemoryStream stream = new MemoryStream(requestMetadataByes))
             {
                 storage.SaveBlob("voice-analytics", $"request-metadata/{requestId}", (int)stream.Length, stream);
@@ -653,7 +653,7 @@ namespace WebJob.VociProcessor
         {
             var serializedCommandData = VoiceAnalyticsUtilities.Serialize(commandData);
             var storage = GetBlobStorage();
-            byte[] commandDataBytes = Encoding.Default.GetBytes(serializedCommandData);
+            byte[] commandDataBytes = Encoding.UTF8.GetBytes(serializedCommandData);
             using (MemoryStream stream = new MemoryStream(commandDataBytes))
             {
                 storage.SaveBlob("agentdata", commandId, (int)stream.Length, stream);
@@ -661,8 +661,7 @@ namespace WebJob.VociProcessor
         }
 
         /// <summary>
-        /// Returns an empty list when nothing has been posted. An error payload posted earlier
-        /// deserializes with a null data list.
+        /// Returns an empty list when nothing has been posted or an error payload was posted earlier.
         /// </summary>
         private static List<Interaction> GetCommandData(string commandId)
         {
@@ -677,7 +676,7 @@ namespace WebJob.VociProcessor
 
                     CommandData commandData = JsonConvert.DeserializeObject<CommandData>(commandDataJson);
 
-                    return commandData.data;
+                    return commandData.data ?? new List<Interaction>();
                 }
             }
             else

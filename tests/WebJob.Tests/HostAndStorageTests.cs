@@ -105,5 +105,17 @@ namespace WebJob.Tests
             Assert.Equal(412, error.RequestInformation.HttpStatusCode);
             Assert.Equal(second, blobs.GetBlob("voice-analytics", name, new MemoryStream()));
         }
+
+        [Fact]
+        public void ProfileMetadataUpdate_MergesTheRecordingIntoTheStoredMetadata()
+        {
+            string dcgId = Guid.NewGuid().ToString();
+            Assert.Null(ProfileMetadata.Update(Blobs(), dcgId, new JObject { { "commandId", "c2" } }));
+            ProfileMetadata.Save(Blobs(), dcgId, new JObject { { "bookmark", "b1" }, { "commandId", "c1" } });
+            ProfileMetadata.Update(Blobs(), dcgId, new JObject { { "commandId", "c2" } });
+            var stored = ProfileMetadata.Get(Blobs(), dcgId, out string eTag);
+            Assert.Equal("b1", (string)stored["bookmark"]);
+            Assert.Equal("c2", (string)stored["commandId"]);
+        }
     }
 }

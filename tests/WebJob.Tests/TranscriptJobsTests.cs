@@ -103,26 +103,31 @@ namespace WebJob.Tests
         {
             var first = Recording(null, 0, 2);
             var second = Recording(null, 2, 60);
-            second.RecordingId = first.RecordingId;
+            var whole = Recording(null, 0, 60);
+            second.RecordingId = whole.RecordingId = first.RecordingId;
             var blob = Local.Blob("agentdata", "voice-analytics/" + first.RecordingId);
             blob.Container.CreateIfNotExists();
-            void upload(string text)
+            void upload(string text, params RecordingMetadata[] selected)
             {
-                blob.Metadata[RecordingMetadata.MixedAudioKey] = JsonConvert.SerializeObject(new { selectedRecordings = new[] { first, second } });
+                blob.Metadata[RecordingMetadata.MixedAudioKey] = JsonConvert.SerializeObject(new { selectedRecordings = selected });
                 blob.UploadText(text);
             }
             using (var host = new WebJobProcess())
             {
-                upload("hello there how are you today\nmy refund please\nthanks\n");
+                upload("hello there how are you today\nmy refund please\nthanks\n", first, second);
                 Local.WaitFor(() => Interactions(first.RecordingId).Count == 2 && blob.DownloadText() == "stubbed out", 90, () => host.Output);
 
-                upload("the same audio again");
+                upload("the same audio again", first, second);
                 Local.WaitFor(() => blob.DownloadText() == "stubbed out", 60, () => host.Output);
+                Assert.Equal(2, Interactions(first.RecordingId).Count);
+
+                upload("the same audio for the whole call", whole);
+                Local.WaitFor(() => Interactions(first.RecordingId).Count == 3, 90, () => host.Output);
             }
-            var interactions = Interactions(first.RecordingId).OrderBy(i => i.RecordingTimeSpan.Start).ToList();
-            Assert.Equal(2, interactions.Count);
+            var interactions = Interactions(first.RecordingId).OrderBy(i => i.RecordingTimeSpan.Start).ThenBy(i => i.RecordingTimeSpan.End).ToList();
             Assert.Equal("hello there how are you today", interactions[0].Utterances.Single().Text);
-            Assert.Equal(new[] { "my refund please", "thanks" }, interactions[1].Utterances.Select(u => u.Text));
+            Assert.Equal(3, interactions[1].Utterances.Count);
+            Assert.Equal(new[] { "my refund please", "thanks" }, interactions[2].Utterances.Select(u => u.Text));
         }
 
         [Fact]
