@@ -88,14 +88,13 @@ namespace WebJob
         {
             if (blobStorage.GetBlobExists("voice-analytics", $@"profile-metadata/{dcgId}"))
             {
-                using (MemoryStream recordingStream = new MemoryStream())
+                using (MemoryStream metadataStream = new MemoryStream())
                 {
-                    var job = new VoiceAnalyticsJob();
-                    etag = blobStorage.GetBlob("voice-analytics", $@"profile-metadata/{dcgId}", recordingStream);
+                    etag = blobStorage.GetBlob("voice-analytics", $@"profile-metadata/{dcgId}", metadataStream);
                     // The stream is at its end after the download, so it is rewound before
                     // reading. The helper also rewinds it.
-                    recordingStream.Position = 0;
-                    var stringContents = GetStringFromMemoryStream(recordingStream);
+                    metadataStream.Position = 0;
+                    var stringContents = GetStringFromMemoryStream(metadataStream);
                     return JObject.Parse(stringContents);
                 }
             }

@@ -61,9 +61,9 @@ namespace WebJob
             {
                 List<Profile> profilesForPlatform = ProfilesByPlatform[dcgId];
                 logger.Info(String.Format("Processing Platform {0}", dcgId));
-                JObject land = ProfileMetadata.Get(Config.GetBlobStorage(), dcgId.ToString(), out string unused);
-                string bookmark = (string)land?["bookmark"];
-                string commandId = (string)land?["commandId"];
+                JObject profileMetadata = ProfileMetadata.Get(Config.GetBlobStorage(), dcgId.ToString(), out _);
+                string bookmark = (string)profileMetadata?["bookmark"];
+                string commandId = (string)profileMetadata?["commandId"];
                 // While an earlier command is still pending it is left alone, and this group gets
                 // no new request this run.
                 if(!string.IsNullOrEmpty(commandId))
@@ -87,22 +87,22 @@ namespace WebJob
                 // or failed.
                 commandId = Config.RestApi.SendRunSupportingTaskRequest(profilesForPlatform, dcgId, bookmark, VoiceAnalyticsUtilities.GetLookBackStart(null));
 
-                if (land == null)
+                if (profileMetadata == null)
                 {
                     IEnumerable<Guid> profileIds = profilesForPlatform.Select(p => p.Id);
-                    land = new JObject
+                    profileMetadata = new JObject
                     {
                         { "profileIds",  new JArray(profileIds) },
                         { "commandId", commandId }
                     };
                 }
                 else
-                    land["commandId"] = commandId;
+                    profileMetadata["commandId"] = commandId;
 
                 // Stores the bookmark the request was sent with; a later success replaces it.
-                land["bookmark"] = bookmark;
+                profileMetadata["bookmark"] = bookmark;
 
-                ProfileMetadata.Save(Config.GetBlobStorage(), dcgId.ToString(), land);
+                ProfileMetadata.Save(Config.GetBlobStorage(), dcgId.ToString(), profileMetadata);
             }
         }
 
