@@ -267,8 +267,6 @@ namespace WebJob {
 					// and the lookup below then uses that empty id.
 					var tagId = profile.TagCategories.FirstOrDefault();
 
-					bool enabledProfile = true;
-
 					// Tag working
 					var tag = VociTranscriptProcessor.Config.ProfileRepository.GetTagCategory(tagId, "32769");
 					// GetTagCategory may return null for a missing tag, and dereferencing it here
@@ -356,38 +354,36 @@ namespace WebJob {
 						// job.
 						metadata.Add("numRecordings", "1");
 
-						RecordingMetadata interaction = new RecordingMetadata {
+						RecordingMetadata recording = new RecordingMetadata {
 							ConversationId = Guid.NewGuid().ToString(),
 							StartTime = DateTime.UtcNow
 						};
 
-						var interactionList = new List<RecordingMetadata>();
-						interactionList.Add(interaction);
+						var recordingList = new List<RecordingMetadata>();
+						recordingList.Add(recording);
 
-						using (StreamReader sr = new StreamReader(fileStream)) {
-							VoiceAnalyticsJob.Save(VociTranscriptProcessor.GetBlobStorage(), voiceAnalyticsJobId, new VoiceAnalyticsJob() {
-								CommandId = Guid.NewGuid().ToString(),
-								Recordings = interactionList
-							});
-							// The blob name uses collectionId, which is also stored as the
-							// "recordingId" metadata value.
-							SaveBlobDevelopment("agentdata", "voice-analytics/" + collectionId,
-								fileStream, "application/json", metadata);
-						}
+						VoiceAnalyticsJob.Save(VociTranscriptProcessor.GetBlobStorage(), voiceAnalyticsJobId, new VoiceAnalyticsJob() {
+							CommandId = Guid.NewGuid().ToString(),
+							Recordings = recordingList
+						});
+						// The blob name uses collectionId, which is also stored as the
+						// "recordingId" metadata value.
+						SaveBlobDevelopment("agentdata", "voice-analytics/" + collectionId,
+							fileStream, "application/json", metadata);
 						skipPause = true;
 					}
 				}
 
 				// Remove ruleset
 				else if (args.Length >= 3 && args[1] == "deleteruleset") {
-					Guid RuleSetId = Guid.Parse(args[2]);
-					RuleSet RuleSet = new RuleSet {
-						RuleSetId = RuleSetId,
+					Guid ruleSetId = Guid.Parse(args[2]);
+					RuleSet ruleSet = new RuleSet {
+						RuleSetId = ruleSetId,
 						CompanyId = 32769
 					};
 					// The delete only needs RuleSetId and CompanyId, so only those two fields are
 					// filled in.
-					VociTranscriptProcessor.Config.RuleSetRepository.Delete(RuleSet);
+					VociTranscriptProcessor.Config.RuleSetRepository.Delete(ruleSet);
 				}
 
 				// Topic extraction (using SE service's keyphrases API)
