@@ -11,9 +11,7 @@ namespace WebJob
     {
         private static void SetLoggerLevel(string loggerName, Level level)
         {
-            var loggerWrapper = LogManager.GetLogger(loggerName);
-            ILogger log = loggerWrapper.Logger;
-            var logger = log as Logger;
+            var logger = LogManager.GetLogger(loggerName).Logger as Logger;
             if (logger != null)
             {
                 logger.Level = level;

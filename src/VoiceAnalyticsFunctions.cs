@@ -267,7 +267,7 @@ namespace WebJob
             CloudBlobClient blobClient = Environment.GetEnvironmentVariable("AzureWebJobsStorage") == "UseDevelopmentStorage=true"
                 ? CloudStorageAccount.DevelopmentStorageAccount.CreateCloudBlobClient()
                 : new CloudBlobClient(
-                new Uri("https://" + ConfigurationManager.AppSettings["DefaultAzureStorageAccount"] + ".blob.core.windows.net"),
+                new Uri("https://" + accountName + ".blob.core.windows.net"),
                 accountCreds);
 
             CloudBlobDirectory rootDir = blobClient.GetContainerReference(container).GetDirectoryReference(prefix);

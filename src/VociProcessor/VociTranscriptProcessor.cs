@@ -171,8 +171,8 @@ namespace WebJob.VociProcessor
             {
                 lookupId = transcript.Requestid;
             }
-            byte[] recordingResultByes = Encoding.UTF8.GetBytes(serializedResult);
-            using (MemoryStream stream = new MemoryStream(recordingResultByes))
+            byte[] recordingResultBytes = Encoding.UTF8.GetBytes(serializedResult);
+            using (MemoryStream stream = new MemoryStream(recordingResultBytes))
             {
                 storage.SaveBlob("voice-analytics", $"voci-transcripts/{lookupId}", (int)stream.Length, stream);
             }
@@ -531,8 +531,8 @@ namespace WebJob.VociProcessor
         {
             var storage = GetBlobStorage();
             string serializedMetadata = JsonConvert.SerializeObject(metadata);
-            byte[] requestMetadataByes = Encoding.UTF8.GetBytes(serializedMetadata);
-            using (MemoryStream stream = new MemoryStream(requestMetadataByes))
+            byte[] requestMetadataBytes = Encoding.UTF8.GetBytes(serializedMetadata);
+            using (MemoryStream stream = new MemoryStream(requestMetadataBytes))
             {
                 storage.SaveBlob("voice-analytics", $"request-metadata/{requestId}", (int)stream.Length, stream);
             }
